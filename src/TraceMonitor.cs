@@ -106,15 +106,15 @@ namespace Solrovia.Emcs.Protocol.ProtocolDiagnostics.Serial
                 {
                     try
                     {
-                        // The file name uses the UTC time in the current culture's short time
-                        // format with colons replaced, so channel 3 at 14:05 becomes 3_14.05.acv.
-                        // FileMode.Create overwrites a file of the same name saved within the same
-                        // minute.
+                        // The file name uses the UTC date and the UTC time in the current
+                        // culture's short time format with colons replaced, so channel 3 at 14:05
+                        // on 2 May 2026 becomes 3_2026-05-02_14.05.acv. FileMode.Create overwrites
+                        // a file of the same name saved within the same minute.
                         if (currentTrace != null)
                         {
                             // Save existing trace.
                             var tracefile = string.Format(CultureInfo.InvariantCulture,
-                                "{0}_{1}.acv", channel, now.ToShortTimeString().Replace(':', '.'));
+                                "{0}_{2:yyyy-MM-dd}_{1}.acv", channel, now.ToShortTimeString().Replace(':', '.'), now);
 
                             try
                             {
@@ -214,8 +214,8 @@ namespace Solrovia.Emcs.Protocol.ProtocolDiagnostics.Serial
                 {
                     if (currentTrace != null)
                     {
-                        // The bookmark takes the trace's current read position as its cell number.
-                        currentTrace.AddBookmarkToCurrentLocation(text);
+                        // The bookmark points at the next cell to be recorded.
+                        currentTrace.AddBookmark(new Bookmark() { CellNumber = currentTrace.SerialData.Count, Text = text });
                     }
                 }
                 finally

@@ -31,7 +31,7 @@ public class TraceMonitorTests
     private static TraceData LoadOnlyTraceFile(int channel)
     {
         var file = Assert.Single(TraceFiles(channel));
-        Assert.Matches(new Regex("^" + channel + @"_\d\d\.\d\d\.acv$"), Path.GetFileName(file));
+        Assert.Matches(new Regex("^" + channel + @"_\d{4}-\d\d-\d\d_\d\d\.\d\d\.acv$"), Path.GetFileName(file));
         using (var stream = File.OpenRead(file))
         {
             return new TraceData(stream);
@@ -59,7 +59,9 @@ public class TraceMonitorTests
         Assert.StartsWith("Channel 71 from ", trace.Description);
         Assert.Equal(port1, trace.SerialChannel1);
         Assert.Equal(port2, trace.SerialChannel2);
-        Assert.Equal("mark", Assert.Single(trace.Bookmarks).Text);
+        var bookmark = Assert.Single(trace.Bookmarks);
+        Assert.Equal("mark", bookmark.Text);
+        Assert.Equal(2, bookmark.CellNumber);
         Assert.Equal(new byte[] { 1, 2, 3 }, trace.SerialData.Select(c => c.Dce));
         Assert.Equal(CellOptions.ActiveSenderIsDce, trace.SerialData.Last().Options);
     }
