@@ -114,7 +114,7 @@ namespace Solrovia.Emcs.Protocol.ProtocolDiagnostics.Serial
                         {
                             // Save existing trace.
                             var tracefile = string.Format(CultureInfo.InvariantCulture,
-                                "{0}_{2:yyyy-MM-dd}_{1}.acv", channel, now.ToShortTimeString().Replace(':', '.'), now);
+                                "{0}_{1:yyyy-MM-dd}_{2}.acv", channel, now, now.ToShortTimeString().Replace(':', '.'));
 
                             try
                             {
