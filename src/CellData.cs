@@ -45,7 +45,7 @@ namespace Solrovia.Emcs.Protocol.ProtocolDiagnostics.Serial
             var data = new byte[ByteSize];
             var dataPosition = 0;
 
-            var bytes = BitConverter.GetBytes((int)Milliseconds);
+            var bytes = BitConverter.GetBytes(Milliseconds);
             Buffer.BlockCopy(bytes, 0, data, dataPosition, bytes.Length);
             dataPosition += bytes.Length;
 

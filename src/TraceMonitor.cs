@@ -230,7 +230,7 @@ namespace Solrovia.Emcs.Protocol.ProtocolDiagnostics.Serial
         ~TraceMonitor()
         {
             Dispose(false);
-            Solrovia.Diagnostics.DebuggingAsserter<TraceMonitor>.DisplayAlertIfDebuggee(this);
+            DebuggingAsserter<TraceMonitor>.DisplayAlertIfDebuggee(this);
         }
 
         /// <summary>
