@@ -166,15 +166,15 @@ namespace Solrovia.Emcs.Protocol.ProtocolDiagnostics.Serial
             data.Write(SerialChannel1.GetBytes(), 0, SerialSettings.ByteSize);
             data.Write(SerialChannel2.GetBytes(), 0, SerialSettings.ByteSize);
 
-            var bookmarkSize = bookmarks.Count;
+            var bookmarkCount = bookmarks.Count;
             // Only the first ten bookmarks fit the fixed slots; any beyond that are not saved.
-            if (bookmarkSize > Bookmark.MaxBookmarks)
+            if (bookmarkCount > Bookmark.MaxBookmarks)
             {
-                bookmarkSize = Bookmark.MaxBookmarks;
+                bookmarkCount = Bookmark.MaxBookmarks;
             }
 
             var index = 0;
-            for (; index < bookmarkSize; index++)
+            for (; index < bookmarkCount; index++)
             {
                 data.Write(bookmarks[index].GetBytes(), 0, Bookmark.ByteSize);
             }
